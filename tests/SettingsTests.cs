@@ -35,6 +35,18 @@ namespace DBMgrUtilities.Tests
 		}
 
 		[Fact]
+		public void AllDrivesAreTheLocalFixedDrives()
+		{
+			string[] fixedDrives = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed).Select(d => d.Name + "\\").ToArray();
+			Assert.NotEmpty(fixedDrives);
+			Assert.Equal(fixedDrives, CFScan.GetLocalDrives().Cast<string>());
+
+			MonitorSettings.SetMonitorDrive("C:\\Company Files");
+			MonitorSettings.SetAllDrives();
+			Assert.Equal(fixedDrives.OrderBy(d => d), MonitorSettings.GetMonitoredDrives().OrderBy(d => d));
+		}
+
+		[Fact]
 		public void HostingIsOnUnlessSetToNonHosting()
 		{
 			Registry.LocalMachine.DeleteSubKeyTree("Software\\Intuit\\DBMgr\\17", false);
