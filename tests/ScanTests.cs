@@ -74,5 +74,21 @@ namespace DBMgrUtilities.Tests
 			Assert.Equal(1, reports);
 			Assert.Equal(new[] { first, second }, found.Cast<string>().OrderBy(f => f, StringComparer.Ordinal));
 		}
+
+		[Fact]
+		public void PermissionsAreSetAndValidatedOnlyForExistingPaths()
+		{
+			string company = MakeFile("Perm.qbw");
+			string missing = Path.Combine(_root, "Missing.qbw");
+			string ownerName = null;
+			bool errorOccurred = false;
+
+			Assert.True(CFFinder.SetCompanyFilePermission(company));
+			Assert.False(CFFinder.SetCompanyFilePermission(missing));
+			Assert.True(CFFinder.ValidateUserRPermission(company, ref ownerName, 0, false, ref errorOccurred));
+			Assert.False(errorOccurred);
+			Assert.False(CFFinder.ValidateUserRPermission(missing, ref ownerName, 0, false, ref errorOccurred));
+			Assert.True(errorOccurred);
+		}
 	}
 }
