@@ -90,5 +90,41 @@ namespace DBMgrUtilities.Tests
 			Assert.False(CFFinder.ValidateUserRPermission(missing, ref ownerName, 0, false, ref errorOccurred));
 			Assert.True(errorOccurred);
 		}
+
+		[Fact]
+		public void NdFileIsCreatedThenRefreshedWithTheCompanyFilePath()
+		{
+			string company = MakeFile("Books.qbw");
+			string ndFile = company + CFFinder.kNDFileExt;
+			CFFinder finder = new CFFinder();
+
+			Assert.Equal(CFFinder.cfReturnCodes.Success, finder.CreateNdFile(company));
+			Assert.Equal(new[] { company, ndFile }, Directory.GetFiles(_root).OrderBy(f => f, StringComparer.Ordinal));
+			string written = File.ReadAllText(ndFile);
+			Assert.Contains("[NetConnect]\r\n", written);
+			Assert.Contains("ServerPort=10160\r\n", written);
+			Assert.Contains("FilePath=" + company + "\r\n", written);
+
+			File.WriteAllText(ndFile, written.Replace("FilePath=" + company, "FilePath=" + company + "-moved-to-a-longer-path"));
+			Assert.Equal(CFFinder.cfReturnCodes.NdAlreadyExists, finder.CreateNdFile(company));
+			Assert.Equal(written, File.ReadAllText(ndFile));
+
+			Assert.Equal(CFFinder.cfReturnCodes.InvalidDirectory, finder.CreateNdFile(Path.Combine(_root, "Missing", "Books.qbw")));
+		}
+
+		[Fact]
+		public void WatcherKeepsNdFilesBesideCreatedRenamedAndDeletedCompanyFiles()
+		{
+			CFWatcher watcher = new CFWatcher(_root, false);
+			string company = MakeFile("Watched.qbw");
+			string renamed = Path.Combine(_root, "Renamed.qbw");
+
+			WaitFor(() => File.Exists(company + CFFinder.kNDFileExt));
+			File.Move(company, renamed);
+			WaitFor(() => File.Exists(renamed + CFFinder.kNDFileExt) && !File.Exists(company + CFFinder.kNDFileExt));
+			File.Delete(renamed);
+			WaitFor(() => !File.Exists(renamed + CFFinder.kNDFileExt));
+			watcher.StopWatching();
+		}
 	}
 }

@@ -323,9 +323,8 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			cfReturnCodes retVal = cfReturnCodes.GeneralFailure;
 			string theAbsoluteNdFile;
 		
-			// Windows names are case-insensitive, so ".nd" here and kNDFileExt ".ND" name the same
-			// file that ReWriteNdFile and CFWatcher use.
-			theAbsoluteNdFile = theCompanyFileName + ".nd";
+			// The same name that ReWriteNdFile and CFWatcher use.
+			theAbsoluteNdFile = theCompanyFileName + kNDFileExt;
 
 			// An existing file is never recreated. Only its FilePath line is refreshed, and the
 			// caller gets NdAlreadyExists rather than Success.
@@ -782,9 +781,8 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
             CFFinder.cfReturnCodes retVal = CFFinder.cfReturnCodes.GeneralFailure;
 			
             CFFinder.SetCompanyFilePermission(fileName);
-			// This takes everything before the last backslash as the folder, for example
-			// "C:\Data\Co.qbw" gives "C:\Data". A path with no backslash would make the index -1.
-			string directory = fileName.Substring(0, fileName.LastIndexOf('\\'));
+			// The folder holding the file, for example "C:\Data\Co.qbw" gives "C:\Data".
+			string directory = Path.GetDirectoryName(fileName);
 			CFFinder.SetCompanyFilePermission(directory);
 
 			if (CFFinder.cfReturnCodes.Success != (retVal = finder.CreateNdFile(fileName)))
