@@ -27,7 +27,7 @@ namespace DBMgrUtilities.Tests
 			return path;
 		}
 
-		internal static void WaitFor(Func<bool> condition)
+		private static void WaitFor(Func<bool> condition)
 		{
 			DateTime limit = DateTime.Now.AddSeconds(20);
 			while (!condition() && DateTime.Now < limit)
