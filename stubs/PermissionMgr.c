@@ -12,9 +12,9 @@
 /* Copies the path owner's user name into *ownerName when it points at a buffer of nameBufLen bytes. */
 static void CopyOwnerName(const struct stat *info, char **ownerName, int nameBufLen)
 {
-	struct passwd *owner = getpwuid(info->st_uid);
+	struct passwd *owner;
 
-	if (ownerName == NULL || *ownerName == NULL || nameBufLen <= 0 || owner == NULL)
+	if (ownerName == NULL || *ownerName == NULL || nameBufLen <= 0 || (owner = getpwuid(info->st_uid)) == NULL)
 		return;
 	strncpy(*ownerName, owner->pw_name, nameBufLen - 1);
 	(*ownerName)[nameBufLen - 1] = '\0';
