@@ -108,6 +108,10 @@ namespace DBMgrUtilities.Tests
 			File.WriteAllText(ndFile, written.Replace("FilePath=" + company, "FilePath=" + company + "-moved-to-a-longer-path"));
 			Assert.Equal(CFFinder.cfReturnCodes.NdAlreadyExists, finder.CreateNdFile(company));
 			Assert.Equal(written, File.ReadAllText(ndFile));
+			using (File.Open(ndFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+			{
+				Assert.Equal(CFFinder.cfReturnCodes.IOError, finder.CreateNdFile(company));
+			}
 
 			Assert.Equal(CFFinder.cfReturnCodes.InvalidDirectory, finder.CreateNdFile(Path.Combine(_root, "Missing", "Books.qbw")));
 		}

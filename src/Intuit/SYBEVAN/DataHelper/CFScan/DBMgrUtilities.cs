@@ -208,7 +208,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 					{
 						Logger.WriteToLog("Exception handled " + exc.Message);
 					}
-					// Cancellation is checked only between file types and before descending. A
+					// Cancellation is checked between file types and before each subdirectory. A
 					// directory's file list already fetched is processed in full.
 					if (! _ContinueScanning)
 					{
@@ -247,6 +247,10 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 						dirEntries = Directory.GetDirectories(baseDirectory);
 						foreach(string dirEntry in dirEntries)
 						{
+							if (! _ContinueScanning)
+							{
+								break;
+							}
 							FindFiles(dirEntry,fileTypes, recurseSubFolders);
 						}
 					}	
@@ -327,7 +331,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			theAbsoluteNdFile = theCompanyFileName + kNDFileExt;
 
 			// An existing file is never recreated. Only its FilePath line is refreshed, and the
-			// caller gets NdAlreadyExists rather than Success.
+			// caller gets NdAlreadyExists rather than Success, or the error if the refresh fails.
 			if (!File.Exists(theAbsoluteNdFile))
 			{
 				try
@@ -393,8 +397,21 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			else
 			{
 				// rewrite the existing ND file with the current path
-				ReWriteNdFile(theCompanyFileName);
-				retVal = cfReturnCodes.NdAlreadyExists;
+				try
+				{
+					ReWriteNdFile(theCompanyFileName);
+					retVal = cfReturnCodes.NdAlreadyExists;
+				}
+				catch (System.UnauthorizedAccessException e)
+				{
+					Logger.WriteToLog("Error:" + e.Message);
+					retVal = cfReturnCodes.NotAuthorized;
+				}
+				catch (IOException e)
+				{
+					Logger.WriteToLog("Error: " + e.Message);
+					retVal = cfReturnCodes.IOError;
+				}
 			}
 			return retVal;
 		}
@@ -571,6 +588,12 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			if (folderList.Count == 0)
 			{
 				return;
+			}
+
+			// A finished scan's finders are dropped, so its files are not reported again.
+			if (timeState.timer == null)
+			{
+				finders.Clear();
 			}
 
 			//create the finder objects
@@ -918,14 +941,14 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 					logFileSize = _loggerFilestream.Length;
 				}
 				CloseLogFile();
-			}
 
-            // As soon as the current file has reached it max size, and the writing has been completed
-            // Roll it.
-            if (logFileSize > kLoggerMaxSize)
-            {
-                RollLog();
-            }
+				// As soon as the current file has reached it max size, and the writing has been completed
+				// Roll it, still under the lock, so no other entry is written before the roll.
+				if (logFileSize > kLoggerMaxSize)
+				{
+					RollLog();
+				}
+			}
 		}
 
 		// Rolls over the log file on the following lines, its a cutoff tail log method
@@ -935,7 +958,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 		private static void RollLog ()
 		{
 			// make sure nobody is writing into this file.
-			lock(typeof(Logger))
+			lock(_logFileName)
 			{
 				if (File.Exists(_logFileName))
 				{
@@ -1006,6 +1029,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 				retVal[counter] = temp;
 				++counter;
 			}
+			subrkey.Close();
 
 			return(retVal);
 		}
@@ -1017,7 +1041,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
 			if (subrkey == null)
 			{
-				rkey.CreateSubKey(RegLocation);
+				rkey.CreateSubKey(RegLocation).Close();
 				subrkey = rkey.OpenSubKey(RegLocation, true);
 			}
 
@@ -1028,7 +1052,10 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 					// Duplicates are matched without regard to case, so "c:\" and "C:\" count as
 					// the same folder.
 					if (temp.ToUpper().Equals(ToBeAddedDrive.ToUpper()))
+					{
+						subrkey.Close();
 						return;
+					}
 			}
 			// The search starts at the value count and skips names already used. For example, with
 			// folder0 and folder2 present it starts at folder2, finds it taken and uses folder3.
@@ -1037,6 +1064,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 				++index;
 			string randomName = "folder" + index;
 			subrkey.SetValue(randomName, ToBeAddedDrive);
+			subrkey.Close();
 
 			return;
 		}
@@ -1048,7 +1076,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
 			if (subrkey == null)
 			{
-				rkey.CreateSubKey(RegLocation);
+				rkey.CreateSubKey(RegLocation).Close();
 				subrkey = rkey.OpenSubKey(RegLocation, true);
 			}
 
@@ -1060,9 +1088,11 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 					if (temp.ToUpper().Equals(ToBeRemovedDrive.ToUpper()))
 					{
 						subrkey.DeleteValue(name);
+						subrkey.Close();
 						return true;
 					}
 			}
+			subrkey.Close();
 
 			return false;
 		}
@@ -1080,10 +1110,11 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			{
 				// The whole key is dropped so no old folder entries survive. The entries are then
 				// renumbered from folder0.
+				subrkey.Close();
 				rkey.DeleteSubKeyTree(RegLocation);
 			}
 			
-			rkey.CreateSubKey(RegLocation);
+			rkey.CreateSubKey(RegLocation).Close();
 			subrkey = rkey.OpenSubKey(RegLocation, true);
 
 			//for each fixed drive
@@ -1095,6 +1126,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 				subrkey.SetValue(randomName, tempDrive);
 				++counter;
 			}
+			subrkey.Close();
 
 		}
 
@@ -1109,7 +1141,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 		public static bool IsHostingOn()
 		{
 			RegistryKey rkey = Registry.LocalMachine;
-			RegistryKey subrkey = rkey.OpenSubKey(HostingModeRegLocation, true);
+			RegistryKey subrkey = rkey.OpenSubKey(HostingModeRegLocation);
 
 			if (subrkey == null)
 			{
