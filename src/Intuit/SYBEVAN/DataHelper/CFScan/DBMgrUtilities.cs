@@ -1025,8 +1025,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			int counter = 0;
 			foreach (string valName in valueList)
 			{
-				String temp = (String) subrkey.GetValue(valName);
-				retVal[counter] = temp;
+				retVal[counter] = (String) subrkey.GetValue(valName);
 				++counter;
 			}
 			subrkey.Close();
@@ -1048,10 +1047,10 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			string[] nameList = subrkey.GetValueNames();
 			foreach (string name in nameList)
 			{
-					String temp = (String)subrkey.GetValue(name);
+					String folder = (String)subrkey.GetValue(name);
 					// Duplicates are matched without regard to case, so "c:\" and "C:\" count as
 					// the same folder.
-					if (temp.ToUpper().Equals(ToBeAddedDrive.ToUpper()))
+					if (folder.ToUpper().Equals(ToBeAddedDrive.ToUpper()))
 					{
 						subrkey.Close();
 						return;
@@ -1062,8 +1061,8 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			int index = nameList.Length;
 			while (subrkey.GetValue("folder" + index) != null)
 				++index;
-			string randomName = "folder" + index;
-			subrkey.SetValue(randomName, ToBeAddedDrive);
+			string valueName = "folder" + index;
+			subrkey.SetValue(valueName, ToBeAddedDrive);
 			subrkey.Close();
 
 			return;
@@ -1083,9 +1082,9 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			string[] nameList = subrkey.GetValueNames();
 			foreach (string name in nameList)
 			{
-					String temp = (String)subrkey.GetValue(name);
+					String folder = (String)subrkey.GetValue(name);
 					// Only the first value that matches is removed, without regard to case.
-					if (temp.ToUpper().Equals(ToBeRemovedDrive.ToUpper()))
+					if (folder.ToUpper().Equals(ToBeRemovedDrive.ToUpper()))
 					{
 						subrkey.DeleteValue(name);
 						subrkey.Close();
@@ -1122,8 +1121,8 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			int counter = 0;
 			foreach (string tempDrive in tempDriveList)
 			{
-				string randomName = "folder" + counter;
-				subrkey.SetValue(randomName, tempDrive);
+				string valueName = "folder" + counter;
+				subrkey.SetValue(valueName, tempDrive);
 				++counter;
 			}
 			subrkey.Close();
