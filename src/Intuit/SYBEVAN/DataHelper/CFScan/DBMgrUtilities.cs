@@ -721,12 +721,12 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			string selectAllLocalDrives = "select * from Win32_LogicalDisk where DriveType=3";
 			ObjectQuery objForDrives = new SelectQuery(selectAllLocalDrives);
 			ManagementObjectSearcher query = new ManagementObjectSearcher(objForDrives);
-			ManagementObjectCollection driveNames = query.Get();
-			foreach (ManagementObject drives in driveNames)
+			ManagementObjectCollection drives = query.Get();
+			foreach (ManagementObject drive in drives)
 			{
 				// Name comes back as "C:". Adding the backslash gives "C:\", which matches
 				// Path.GetPathRoot in FindFiles, so the drive root is accepted.
-				retList.Add((string)drives["Name"] + "\\");
+				retList.Add((string)drive["Name"] + "\\");
 			}
 			return retList;
 		}
