@@ -491,7 +491,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 				// 100 leaves 20 stale bytes until that call.
 				using (FileStream fs = new FileStream(NdPath,FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read, 8, false))
 				{
-					Byte[] writer = null;
+					Byte[] lineBytes = null;
 
 					int numBytes = 0;
 	
@@ -506,22 +506,22 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 							if (kFilePathTag == parts[0])
 							{
 								// write out the filename as FilePath=fileName
-								writer = new UTF8Encoding(true).GetBytes(kFilePathTag + "=" + fileName + "\r\n");	
+								lineBytes = new UTF8Encoding(true).GetBytes(kFilePathTag + "=" + fileName + "\r\n");	
 							}
 							else
 							{
-								writer = new UTF8Encoding(true).GetBytes(lineData + "\r\n");
+								lineBytes = new UTF8Encoding(true).GetBytes(lineData + "\r\n");
 							}
 						}
 						else
 						{
-							writer = new UTF8Encoding(true).GetBytes(lineData + "\r\n");
+							lineBytes = new UTF8Encoding(true).GetBytes(lineData + "\r\n");
 						}
 
-						fs.Write(writer, 0, writer.Length);
+						fs.Write(lineBytes, 0, lineBytes.Length);
 						// This running total becomes the final file length, so it has to count
 						// every byte written.
-						numBytes += writer.Length;
+						numBytes += lineBytes.Length;
 					}
 
 					// drop anything left over from a longer previous content
