@@ -652,7 +652,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 			// Completion needs every finder to have finished.
 			foreach (CFFinder f in finders)
 			{
-				if (f.ScanAlive() == true)
+				if (f.ScanAlive())
 				{
 					done = false;
 					break;
