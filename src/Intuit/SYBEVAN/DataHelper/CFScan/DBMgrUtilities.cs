@@ -1040,8 +1040,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
 			if (subrkey == null)
 			{
-				rkey.CreateSubKey(RegLocation).Close();
-				subrkey = rkey.OpenSubKey(RegLocation, true);
+				subrkey = rkey.CreateSubKey(RegLocation);
 			}
 
 			string[] nameList = subrkey.GetValueNames();
@@ -1075,8 +1074,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
 			if (subrkey == null)
 			{
-				rkey.CreateSubKey(RegLocation).Close();
-				subrkey = rkey.OpenSubKey(RegLocation, true);
+				subrkey = rkey.CreateSubKey(RegLocation);
 			}
 
 			string[] nameList = subrkey.GetValueNames();
@@ -1113,8 +1111,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 				rkey.DeleteSubKeyTree(RegLocation);
 			}
 			
-			rkey.CreateSubKey(RegLocation).Close();
-			subrkey = rkey.OpenSubKey(RegLocation, true);
+			subrkey = rkey.CreateSubKey(RegLocation);
 
 			//for each fixed drive
 			ArrayList tempDriveList = CFScan.GetLocalDrives();
